@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace QuabeDor
+{
+// How the launcher FINDS updates — transport-agnostic, so that nothing above it cares where the
+// update came from.
+public interface IUpdateServer
+{
+    /// <summary>The update manifest.</summary>
+    UpdateManifest GetManifest();
+
+    /// <summary>The payload for a version. Stream is caller-disposed; caller verifies the checksum.</summary>
+    Stream OpenDownload(UpdateInfo info);
+
+    /// <summary>The runtime manifest.</summary>
+    RuntimeInfo GetRuntime();
+
+
+    /// <summary>A runtime PART. Stream is caller-disposed.</summary>
+    Stream OpenRuntime(RuntimePart part);
+}
+}
