@@ -39,7 +39,7 @@ namespace QuabeDor
             base.OnStartup(e);
             if (e.Args.Length >= 2 && e.Args[0] == "--render-splash")
             {
-                try { new SplashWindow().RenderStates(e.Args[1]); }
+                try { new SplashWindow(e.Args).RenderStates(e.Args[1]); }
                 catch (System.Exception ex) { System.IO.File.WriteAllText(System.IO.Path.Combine(e.Args[1], "render_error.txt"), ex.ToString()); }
                 Shutdown();
                 return;

@@ -19,4 +19,11 @@ public interface IUpdateServer
     /// <summary>A runtime PART. Stream is caller-disposed.</summary>
     Stream OpenRuntime(RuntimePart part);
 }
+
+// A server that can open a download part-way, so a cut download continues where it stopped.
+public interface IResumableServer
+{
+    /// <summary>The file from `offset` on; `resumed` is false when the whole file comes instead.</summary>
+    Stream OpenAt(string url, long offset, out bool resumed);
+}
 }

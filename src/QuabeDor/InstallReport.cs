@@ -22,7 +22,7 @@ namespace QuabeDor
     /// </summary>
     internal static class InstallReport
     {
-        private const string Endpoint = "https://reports.example/api/install_step.php";
+        private static readonly string Endpoint = Environment.GetEnvironmentVariable("QUABEDOR_REPORT_URL") ?? "https://reports.example/api/install_step.php";
 
         /// <summary>
         /// _run, _code and _av come from the marker's r, c and a fields.
@@ -110,7 +110,7 @@ namespace QuabeDor
             // matching prefix wins.
             var line = msg.TrimStart();
             if (line.StartsWith("===== Shell start")) return "start";
-            if (line.StartsWith("setup: another GarriLia launcher")) return "wait";
+            if (line.StartsWith("setup: another PrintJi launcher")) return "wait";
             if (line.StartsWith("runtime: Windows' own .NET 10")) return "net-win";
             if (line.StartsWith("runtime: downloading")) return "net-dl";
             if (line.StartsWith("runtime: private copy ready")) return "net-ok";

@@ -30,6 +30,9 @@ public sealed class UpdateManager
     // An update downloads MANY MB; the loader's progress screen is told how far along it is.
     public Action<string, string, long, long> Progress;
 
+    // Why the last Bootstrap failed, worded as RuntimeKit.Reason words it; empty when no reason is known.
+    public string LastError { get; private set; } = "";
+
     public UpdateManager(string baseDir, string appRoot, IUpdateServer server, Action<string> log)
     {
         _baseDir = baseDir;
@@ -146,6 +149,7 @@ public sealed class UpdateManager
     /// </summary>
     public string Bootstrap()
     {
+        LastError = "";
         try
         {
             UpdateManifest man = _server.GetManifest();
@@ -158,7 +162,7 @@ public sealed class UpdateManager
             _log("bootstrap: installed " + info.Version);
             return info.Version;
         }
-        catch (Exception e) { _log("bootstrap error: " + e.Message); return null; }
+        catch (Exception e) { LastError = RuntimeKit.Reason(e); _log("bootstrap error: " + e.Message); return null; }
     }
 
     /// <summary>
@@ -230,6 +234,7 @@ public sealed class UpdateManager
         catch (Exception e)
         {
             _log(why + " error: " + e.Message);
+            LastError = RuntimeKit.Reason(e);
             try { if (Directory.Exists(work)) Directory.Delete(work, true); } catch { }
             TryDelete(archive);
             return false;
@@ -290,6 +295,9 @@ public sealed class UpdateManager
         catch { who = "unreadable"; return true; }
         return false;
     }
+
+    /// <summary>Stage an installed version again, so the next start applies it.</summary>
+    public void RePend(string version) => WritePending(new UpdateInfo { Version = version });
 
     private void WritePending(UpdateInfo info) =>
         File.WriteAllText(_pendingPath, Json.Serialize(new { version = info.Version, notes = info.Notes }));
