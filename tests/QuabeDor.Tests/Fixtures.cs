@@ -21,6 +21,16 @@ namespace QuabeDor.Tests
             return dir;
         }
 
+        /// <summary>An http URL on 127.0.0.1 at a port that nothing listens on yet.</summary>
+        public static string FreeUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return "http://127.0.0.1:" + port + "/";
+        }
+
         public static string Sha(byte[] data)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
@@ -131,17 +141,13 @@ namespace QuabeDor.Tests
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _root;
         public readonly string Url;
-        public readonly List<string> Requests = new List<string>();
+        private readonly List<string> Requests = new List<string>();
         public string? CutOnce;
 
         public Web(string root)
         {
             _root = root;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
+            Url = Fx.FreeUrl();
             _listener.Prefixes.Add(Url);
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();

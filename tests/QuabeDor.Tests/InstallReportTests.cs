@@ -48,10 +48,10 @@ namespace QuabeDor.Tests
         public void MarkerRulesEndTheRun()
         {
             var before = Reports().Length;
-            foreach (var marker in new[] { "r=short&c=X1&a=&n=0", "r=abcde12345&c=X1&a=&n=3", "r=abcde12345&c=X1&a=&n=0" })
+            foreach (var (marker, age) in new[] { ("r=short&c=X1&a=&n=0", 0), ("r=abcde12345&c=X1&a=&n=3", 0), ("r=abcde12345&c=X1&a=&n=0", 2) })
             {
                 File.WriteAllText(Marker, marker);
-                if (marker.EndsWith("n=0") && marker.Contains("abcde")) File.SetLastWriteTimeUtc(Marker, DateTime.UtcNow.AddDays(-2));
+                File.SetLastWriteTimeUtc(Marker, DateTime.UtcNow.AddDays(-age));
                 InstallReport.Init(_base);
                 InstallReport.Note("HEALTHY  9.0.0  (pid 2)");
                 InstallReport.Flush(500);

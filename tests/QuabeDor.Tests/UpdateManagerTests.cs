@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using QuabeDor;
 using Xunit;
 
@@ -53,11 +51,7 @@ namespace QuabeDor.Tests
         [Fact]
         public void FirstInstallFromUnreadableFeedLeavesReason()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var closed = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            var updater = Over(new HttpUpdateServer(closed));
+            var updater = Over(new HttpUpdateServer(Fx.FreeUrl()));
 
             Assert.Null(updater.Bootstrap());
 
