@@ -269,8 +269,9 @@ namespace QuabeDor
             foreach (string stale in SafeDirs(baseDir, "dotnet_x*"))
                 if (Directory.GetCreationTimeUtc(stale) < DateTime.UtcNow.AddMinutes(-10))
                     try { Directory.Delete(stale, true); } catch { }
-            // Packages an older run left in the download folder.
-            try { if (Directory.Exists(dl)) foreach (var f in Directory.GetFiles(dl, "runtime*.zip")) TryDelete(f); } catch { }
+            // Packages an older run left in the download folder; the same minimum age spares the
+            // parts of a run going on in parallel.
+            try { if (Directory.Exists(dl)) foreach (var f in Directory.GetFiles(dl, "runtime*.zip")) if (File.GetLastWriteTimeUtc(f) < DateTime.UtcNow.AddMinutes(-10)) TryDelete(f); } catch { }
             string ext = DateTime.UtcNow.Ticks.ToString("x");
             string extract = Path.Combine(baseDir, "dotnet_x" + ext);
             string dest = PrivateDir(baseDir);

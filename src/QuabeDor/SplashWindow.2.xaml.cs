@@ -210,7 +210,7 @@ public partial class SplashWindow : Window
 
     /// <summary>
     /// Start the core with a health handshake and wait up to 25 s: it signals the named event (healthy), exits first
-    /// (crashed), or does neither (timeout).
+    /// (crashed), or does neither (timeout, and it is ended).
     /// </summary>
     LaunchResult TryLaunch(string version, out int pid)
     {
@@ -246,6 +246,12 @@ public partial class SplashWindow : Window
         if (process.HasExited) exited.Set();
 
         var poll = WaitHandle.WaitAny(new[] { healthEvent, exited.WaitHandle }, TimeSpan.FromSeconds(25));
+        // A core that never came up is ended, so a rollback or repair does not start a second one.
+        if (poll == WaitHandle.WaitTimeout)
+        {
+            try { process.Kill(); process.WaitForExit(8000); }
+            catch (Exception ex) { Log("  could not end the hung core: " + ex.Message); }
+        }
         var launch = poll switch
         {
             0 => LaunchResult.Healthy,

@@ -431,7 +431,9 @@ namespace QuabeDor
 
                     // A healthy start makes this version both Current and LastGood, so a later bad
                     // update rolls back to it.
-                    state.Current = version; state.LastGood = version; SaveState(state);
+                    // Saved under the launch lock; a Current that another launcher has switched
+                    // meanwhile is kept.
+                    Exclusive(() => { var st = ReadState(); state.Current = st != null && !string.Equals(st.Current, version, StringComparison.OrdinalIgnoreCase) ? st.Current : version; state.LastGood = version; SaveState(state); return true; });
                     Log("HEALTHY  " + version + "  (pid " + pid + ")");
                     // A verdict supersedes any in-flight case for this version.
                     CyteVan.UpdateHold.ClearUpTo(BaseDir, version);
@@ -919,32 +921,38 @@ namespace QuabeDor
         private Process StartCore(string version, string arguments, bool ownExe, out bool viaHost)
         {
             var host = false;
-            var p = Exclusive(() =>
+            // viaHost is set even when the start throws, so a failed host start still gets the
+            // own-exe fallback.
+            Process p;
+            try
             {
-                var own = CoreExe(version);
-                var exe = ownExe ? own : HostFor(version);
-                host = !string.Equals(exe, own, StringComparison.OrdinalIgnoreCase);
-                var psi = new ProcessStartInfo
+                p = Exclusive(() =>
                 {
-                    FileName = exe,
-                    Arguments = arguments,
-                    WorkingDirectory = CoreDir(version),
-                    UseShellExecute = false,
-                    CreateNoWindow = true
-                };
-                // Set only while the private runtime is in use; with null the app finds the PC's
-                // global .NET.
-                if (_dotnetRoot != null)
-                {
-                    psi.Environment["DOTNET_ROOT"] = _dotnetRoot;
-                    psi.Environment["DOTNET_ROOT_X64"] = _dotnetRoot;
-                }
-                // Only for the shared host: its start errors come back as an exit code instead of
-                // a dialog, which is what StartPassthrough and the host retry rely on.
-                if (host) psi.Environment["DOTNET_DISABLE_GUI_ERRORS"] = "1";
-                return Process.Start(psi);
-            });
-            viaHost = host;
+                    var own = CoreExe(version);
+                    var exe = ownExe ? own : HostFor(version);
+                    host = !string.Equals(exe, own, StringComparison.OrdinalIgnoreCase);
+                    var psi = new ProcessStartInfo
+                    {
+                        FileName = exe,
+                        Arguments = arguments,
+                        WorkingDirectory = CoreDir(version),
+                        UseShellExecute = false,
+                        CreateNoWindow = true
+                    };
+                    // Set only while the private runtime is in use; with null the app finds the PC's
+                    // global .NET.
+                    if (_dotnetRoot != null)
+                    {
+                        psi.Environment["DOTNET_ROOT"] = _dotnetRoot;
+                        psi.Environment["DOTNET_ROOT_X64"] = _dotnetRoot;
+                    }
+                    // Only for the shared host: its start errors come back as an exit code instead of
+                    // a dialog, which is what StartPassthrough and the host retry rely on.
+                    if (host) psi.Environment["DOTNET_DISABLE_GUI_ERRORS"] = "1";
+                    return Process.Start(psi);
+                });
+            }
+            finally { viaHost = host; }
             return p;
         }
 

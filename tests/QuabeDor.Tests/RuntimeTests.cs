@@ -31,11 +31,18 @@ namespace QuabeDor.Tests
         public void FetchPutsWholeRuntimeInPlace()
         {
             var baseDir = Fx.Temp();
+            // A part another launcher is fetching right now, and one a killed run left long ago.
+            var dl = Directory.CreateDirectory(Path.Combine(baseDir, "dl")).FullName;
+            var parallel = Path.Combine(dl, "runtime0_parallel.zip");
+            var stale = Path.Combine(dl, "runtime0_stale.zip");
+            File.WriteAllText(parallel, "part");
+            File.WriteAllText(stale, "part");
+            File.SetLastWriteTimeUtc(stale, System.DateTime.UtcNow.AddMinutes(-11));
 
             Assert.True(RuntimeKit.Fetch(baseDir, new LocalFeedUpdateServer(Fx.RuntimeFeed(Fx.RuntimeFiles())), null, _log.Add, out var why), why);
 
             Assert.True(RuntimeKit.PrivatePresent(baseDir));
-            Assert.Empty(Directory.GetFiles(Path.Combine(baseDir, "dl")));
+            Assert.Equal(new[] { parallel }, Directory.GetFiles(dl));
             Assert.Empty(Directory.GetDirectories(baseDir, "dotnet_x*"));
         }
 
