@@ -266,12 +266,13 @@ namespace QuabeDor
             string dl = Path.Combine(baseDir, "dl");
             // Extract folders left behind by a run killed mid-way; the minimum age
             // spares the folder of a run going on in parallel.
+            var cutoff = DateTime.UtcNow.AddMinutes(-10);
             foreach (string stale in SafeDirs(baseDir, "dotnet_x*"))
-                if (Directory.GetCreationTimeUtc(stale) < DateTime.UtcNow.AddMinutes(-10))
+                if (Directory.GetCreationTimeUtc(stale) < cutoff)
                     try { Directory.Delete(stale, true); } catch { }
             // Packages an older run left in the download folder; the same minimum age spares the
             // parts of a run going on in parallel.
-            try { if (Directory.Exists(dl)) foreach (var f in Directory.GetFiles(dl, "runtime*.zip")) if (File.GetLastWriteTimeUtc(f) < DateTime.UtcNow.AddMinutes(-10)) TryDelete(f); } catch { }
+            try { if (Directory.Exists(dl)) foreach (var f in Directory.GetFiles(dl, "runtime*.zip")) if (File.GetLastWriteTimeUtc(f) < cutoff) TryDelete(f); } catch { }
             string ext = DateTime.UtcNow.Ticks.ToString("x");
             string extract = Path.Combine(baseDir, "dotnet_x" + ext);
             string dest = PrivateDir(baseDir);
