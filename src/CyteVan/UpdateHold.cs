@@ -8,7 +8,6 @@
  */
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 
 namespace CyteVan
@@ -30,7 +29,7 @@ namespace CyteVan
         public static Version? Parse(string? v)
         {
             Version? parsed;
-            if (string.IsNullOrWhiteSpace(v) || !Version.TryParse(v.Trim(), out parsed) || parsed == null)
+            if (string.IsNullOrWhiteSpace(v) || !Version.TryParse(v.Trim(), out parsed))
                 return null;
             return new Version(parsed.Major, parsed.Minor, Math.Max(parsed.Build, 0), Math.Max(parsed.Revision, 0));
         }
@@ -51,7 +50,7 @@ namespace CyteVan
         }
 
         /// <summary>The hold in <c>root</c>, or nothing if there is none or the file is broken.</summary>
-        public static UpdateHold.Entry? Read(string? root)
+        public static Entry? Read(string? root)
         {
             try
             {
@@ -81,7 +80,7 @@ namespace CyteVan
         }
 
         /// <summary>True when this version is withheld: it failed twice within the hold time.</summary>
-        public static bool Held(UpdateHold.Entry? e, string version, DateTime nowUtc)
+        public static bool Held(Entry? e, string version, DateTime nowUtc)
             => e != null && SameVersion(e.Version, version) && e.Fails >= FailsToHold
                && nowUtc - e.LastUtc < HoldFor
                && e.LastUtc - nowUtc < TimeSpan.FromHours(1);
@@ -98,7 +97,7 @@ namespace CyteVan
         /// <summary>
         /// Counted from the latest failure's time, the moment the hold lapses.
         /// </summary>
-        public static DateTime Until(UpdateHold.Entry e) => e.LastUtc + HoldFor;
+        public static DateTime Until(Entry e) => e.LastUtc + HoldFor;
 
         public static void Write(string? root, string version, int fails, DateTime nowUtc)
         {

@@ -255,7 +255,7 @@ namespace QuabeDor
             try { info = server.GetRuntime(); }
             catch (Exception ex) { why = "runtime.json: " + Download.Plain(ex); log("runtime error: " + why); return false; }
             if (info == null || info.Parts.Count == 0)
-                { string e = server as HttpUpdateServer != null ? ((HttpUpdateServer)server).LastError : ""; why = e.Length > 0 ? e : "the server offers no runtime"; log("runtime error: runtime.json: " + why); return false; }
+                { string e = server is HttpUpdateServer http ? http.LastError : ""; why = e.Length > 0 ? e : "the server offers no runtime"; log("runtime error: runtime.json: " + why); return false; }
             // The folder gets written first: check the room before writing, not after.
             try
             {

@@ -40,7 +40,7 @@ public partial class SplashWindow : Window
     // Byte-speed estimate for the progress line.
     long _lastBytes, _lastTick;
     double _speed;
-    String _phase = "";
+    string _phase = "";
 
     public SplashWindow(string[] args)
     {
@@ -252,13 +252,12 @@ public partial class SplashWindow : Window
             try { process.Kill(); process.WaitForExit(8000); }
             catch (Exception ex) { Log("  could not end the hung core: " + ex.Message); }
         }
-        var launch = poll switch
+        return poll switch
         {
             0 => LaunchResult.Healthy,
             1 => LaunchResult.Crashed,
             _ => LaunchResult.Timeout
         };
-        return launch;
     }
 
     Process? StartCore(string exe, string arguments)
@@ -301,7 +300,7 @@ public partial class SplashWindow : Window
 
         ShowUi();
         SetPhase("Setting up Torlalia AI", "Getting the .NET runtime…", OnceNote, indeterminate: true);
-        if (!RuntimeKit.Fetch(BaseDir, feed!, OnProgress, Log, out var fail))
+        if (!RuntimeKit.Fetch(BaseDir, feed, OnProgress, Log, out var fail))
         {
             Fatal("Torlalia AI needs an internet connection for its first start and could not fetch the .NET runtime (" + fail + ").\nPlease check the connection and open Torlalia AI again.");
             return false;

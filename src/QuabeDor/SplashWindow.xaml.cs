@@ -497,7 +497,7 @@ namespace QuabeDor
                 {
                     // The global runtime's version, or null when none is found; with null there is
                     // no retry on the private copy.
-                    var gd = RuntimeKit.GlobalDesktopVersion(null);
+                    var gd = RuntimeKit.GlobalDesktopVersion();
                     if (gd != null)
                     {
                         // Set before switching runtimes; because _crashVersion is now non-null,

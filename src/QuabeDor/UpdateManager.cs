@@ -186,7 +186,7 @@ public sealed class UpdateManager
         string work = Path.Combine(_dlDir, info.Version + "_x");
         try
         {
-            _log(why == "bootstrap" ? "bootstrap: " + "downloading " + info.Version + " …" : "downloading " + info.Version + " …");
+            _log(why == "bootstrap" ? "bootstrap: downloading " + info.Version + " …" : "downloading " + info.Version + " …");
             using (Stream s = _server.OpenDownload(info))
             using (var fs = File.Create(archive))
             {
