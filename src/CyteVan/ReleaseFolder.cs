@@ -48,10 +48,10 @@ namespace CyteVan
                 // The filter lets any other exception, and any failure once the unpacked folder is
                 // gone, escape at once instead of being retried or copied.
                 try { Directory.Move(unpacked, target); return; }
-                catch (Exception pass) when ((pass is IOException || pass is UnauthorizedAccessException)
+                catch (Exception refused) when ((refused is IOException || refused is UnauthorizedAccessException)
                                              && Directory.Exists(unpacked))
                 {
-                    moveFailed = pass;
+                    moveFailed = refused;
                     // A target that already exists can never be renamed onto, so waiting is
                     // pointless; the files are merged into it by the copy below instead.
                     if (Directory.Exists(target) || DateTime.UtcNow > unpackedDeadline) break;

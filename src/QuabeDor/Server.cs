@@ -273,8 +273,8 @@ namespace QuabeDor
             // Packages an older run left in the download folder; the same minimum age spares the
             // parts of a run going on in parallel.
             try { if (Directory.Exists(dl)) foreach (var f in Directory.GetFiles(dl, "runtime*.zip")) if (File.GetLastWriteTimeUtc(f) < cutoff) TryDelete(f); } catch { }
-            string ext = DateTime.UtcNow.Ticks.ToString("x");
-            string extract = Path.Combine(baseDir, "dotnet_x" + ext);
+            string stamp = DateTime.UtcNow.Ticks.ToString("x");
+            string extract = Path.Combine(baseDir, "dotnet_x" + stamp);
             string dest = PrivateDir(baseDir);
             var zips = new List<string>();
             try
@@ -284,7 +284,7 @@ namespace QuabeDor
                 long total = info.Size, offset = 0;
                 foreach (var part in info.Parts)
                 {
-                    string zip = Path.Combine(dl, "runtime" + zips.Count + "_" + ext + ".zip");
+                    string zip = Path.Combine(dl, "runtime" + zips.Count + "_" + stamp + ".zip");
                     zips.Add(zip);
                     long start = offset; // a second attempt must count from the same place
                     bool good = false;

@@ -311,9 +311,9 @@ namespace QuabeDor
             {
                 var s = state;
                 // Done under the launch lock because another launcher may have switched versions:
-                // state.json is re-read, a waiting update applied, and fg is true only when the
+                // state.json is re-read, a waiting update applied, and whole is true only when the
                 // resulting Current folder is whole.
-                bool fg = Exclusive(() =>
+                bool whole = Exclusive(() =>
                 {
                     // ReadState returns null for a missing or unusable state.json, in which case
                     // the state loaded earlier is kept.
@@ -324,10 +324,10 @@ namespace QuabeDor
                     }
                     return CyteVan.ReleaseFolder.IsComplete(CoreDir(s.Current));
                 });
-                // Adopted even when fg is false, so the full launch path starts from the state
+                // Adopted even when whole is false, so the full launch path starts from the state
                 // just read and any update just applied.
                 state = s;
-                if (fg)
+                if (whole)
                 {
                     Log("PASSTHROUGH -> " + s.Current + "  args: " + Quote(_args));
                     if (DryRun)
@@ -497,13 +497,13 @@ namespace QuabeDor
                 {
                     // The global runtime's version, or null when none is found; with null there is
                     // no retry on the private copy.
-                    var gd = RuntimeKit.GlobalDesktopVersion();
-                    if (gd != null)
+                    var globalVersion = RuntimeKit.GlobalDesktopVersion();
+                    if (globalVersion != null)
                     {
                         // Set before switching runtimes; because _crashVersion is now non-null,
                         // this branch runs at most once per launcher.
-                        _crashVersion = version; _crashRuntime = gd;
-                        Log("runtime: " + version + " died at start on Windows' own .NET " + gd
+                        _crashVersion = version; _crashRuntime = globalVersion;
+                        Log("runtime: " + version + " died at start on Windows' own .NET " + globalVersion
                             + " — once more on the private copy");
                         // Success retries the same version on the private runtime; rolledBack is
                         // set only to show the card again under the Recovering title.

@@ -197,10 +197,10 @@ public sealed class UpdateManager
             }
 
             Progress?.Invoke("verify", info.Version, info.Size, info.Size);
-            string got2 = Sha256(archive);
-            if (!string.Equals(got2, info.Sha256, StringComparison.OrdinalIgnoreCase))
+            string actual = Sha256(archive);
+            if (!string.Equals(actual, info.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                _log("CHECKSUM MISMATCH for " + info.Version + " (got " + got2.Substring(0, 12) + "…, expected " + info.Sha256.Substring(0, Math.Min(12, info.Sha256.Length)) + "…) — discarded");
+                _log("CHECKSUM MISMATCH for " + info.Version + " (got " + actual.Substring(0, 12) + "…, expected " + info.Sha256.Substring(0, Math.Min(12, info.Sha256.Length)) + "…) — discarded");
                 TryDelete(archive); return false;
             }
 
